@@ -35,7 +35,9 @@ public class HelloHelperTests : IDisposable
     {
         string json;
         Assert.Equal(0, Run(null, out json, "register"));
-        return Regex.Match(json, "^\\{\"ok\":true,\"credId\":\"((?:[0-9a-f]{2})+)\"\\}$").Groups[1].Value;
+        var m = Regex.Match(json, "^\\{\"ok\":true,\"credId\":\"((?:[0-9a-f]{2})+)\"\\}$");
+        Assert.True(m.Success, json);
+        return m.Groups[1].Value;
     }
 
     [Fact]
@@ -52,7 +54,6 @@ public class HelloHelperTests : IDisposable
     public void RegisteredCredentialAsserts()
     {
         string id = Register();
-        Assert.NotEqual("", id);
         string json;
         Assert.Equal(0, Run(null, out json, "assert", id));
         Assert.Equal("{\"ok\":true}", json);
